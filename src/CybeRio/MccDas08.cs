@@ -13,13 +13,13 @@ namespace CybeRio
 
         private MccBoard myBoard;
         private int CSBit = 3;          // EEPROM chip select.  output pin address
-        private int SKBit;              // EEPROM clock.  output pin address
+        private int SKBit = 0;          // EEPROM clock.  output pin address
         private int DIBit = 2;          // EEPROM data-in.  output pin address
         private int DOBit = 2;          // EEPROM data-out.  input pin address
         private int MotorBit = 1;       // Motor relay control.  output pin address
         private int LEDBit = 2;         // Status LED.  output pin address
-        private int BuzzerBit;          // Buzzer.  output pin address
-        private int refBit;             // Reflective sensor.  input pin address
+        private int BuzzerBit = 0;      // Buzzer.  output pin address
+        private int refBit = 0;         // Reflective sensor.  input pin address
         private int buttonBit = 1;      // Pushbutton input.  input pin address
         private int dosimeterBit = 2;   // Dosimeter sensor.  input pin address
 
@@ -27,7 +27,7 @@ namespace CybeRio
         private DigitalLogicState buttonState;
         private DigitalLogicState dosimeterState;
 
-        private int AdcChannel;     // DAS08 board ADC channel.  input pin address
+        private int AdcChannel = 0; // DAS08 board ADC channel.  input pin address
         #endregion
         // DAS08 to 200 port mapping
         // EVTARA-PD will be removed from hardware
